@@ -1002,6 +1002,24 @@ namespace CyteVo
         }
 
         /// <summary>
+        /// Gets the panel's misc settings
+        /// </summary>
+        /// <param name="resourceUsage">
+        /// This parameter is output. Resource usage for server.
+        /// </param>
+        private void getMiscSettings(ForeignMigratorCore.CapabilityInfo resourceUsage)
+        {
+            const string query = "SELECT param, val FROM misc";
+            using (IPSARecordset rs = Psafactory.psa.db.query(query))
+            {
+                while (rs.next())
+                {
+                    resourceUsage.AddMisc(rs[0], rs[1]);
+                }
+            }
+        }
+
+        /// <summary>
         /// Gets space available in file system on the host
         /// </summary>
         /// <param name="resourceUsage">
@@ -1518,6 +1536,21 @@ namespace CyteVo
                     resourceUsage.AddMisc("AXFR", "true");
                 }
             }
+        }
+    }
+
+    /// <summary>
+    /// Hands each message of the dump agent's log on to the migrator's log
+    /// </summary>
+    internal class MigratorLogWriter : AbstractLogWriter
+    {
+        public MigratorLogWriter(string name) : base(name)
+        {
+        }
+
+        public override void Write(Loglevel level, string message)
+        {
+            ForeignMigratorCore.Logger.Logger.Debug(level + ": " + message);
         }
     }
 }
