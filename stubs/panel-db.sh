@@ -9,13 +9,13 @@ if ! command -v mariadbd >/dev/null; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mariadb-server >/dev/null
 fi
-if ! mariadb-admin ping --silent 2>/dev/null; then
+if ! mariadb-admin ping --silent >/dev/null 2>&1; then
     mkdir -p /run/mysqld
     chown mysql:mysql /run/mysqld
     setsid mariadbd --user=mysql --bind-address=127.0.0.1 --port=3306 --lower-case-table-names=1 \
         >/tmp/panel-db.log 2>&1 < /dev/null &
     for i in $(seq 60); do
-        mariadb-admin ping --silent 2>/dev/null && break
+        mariadb-admin ping --silent >/dev/null 2>&1 && break
         sleep 1
     done
 fi
