@@ -54,7 +54,9 @@ namespace psadumpagent
         private static readonly string[] s_kinds = { "reseller", "client", "domain" };
 
         private readonly DumpParams m_params;
-        private readonly Dictionary<string, string[]> m_inPanel = new Dictionary<string, string[]>();
+        /// <summary>
+        /// The chosen objects of each kind that has been selected or excluded from.
+        /// </summary>
         private readonly Dictionary<string, List<string>> m_selected = new Dictionary<string, List<string>>();
 
         public readonly PsaStructure PsaStructure = new PsaStructure();
@@ -63,13 +65,31 @@ namespace psadumpagent
         public DumpEnv(DumpParams dumpParams)
         {
             m_params = dumpParams;
-            m_inPanel["reseller"] = PsaStructure.GetResellers();
-            m_inPanel["client"] = PsaStructure.GetAllAccounts().Where(PsaStructure.IsClient).ToArray();
-            m_inPanel["domain"] = PsaStructure.GetAllDomains();
-            foreach (string kind in s_kinds)
+        }
+
+        /// <summary>
+        /// The objects of a kind that are in the panel, read when a dump or an exclusion needs them.
+        /// </summary>
+        private string[] inPanel(string kind)
+        {
+            switch (kind)
             {
-                m_selected[kind] = new List<string>(m_inPanel[kind]);
+                case "reseller":
+                    return PsaStructure.GetResellers();
+                case "client":
+                    return PsaStructure.GetAllAccounts().Where(PsaStructure.IsClient).ToArray();
+                default:
+                    return PsaStructure.GetAllDomains();
             }
+        }
+
+        private List<string> selected(string kind)
+        {
+            if (!m_selected.ContainsKey(kind))
+            {
+                m_selected[kind] = new List<string>(inPanel(kind));
+            }
+            return m_selected[kind];
         }
 
         public void SelectResellers(string[] logins)
@@ -89,17 +109,17 @@ namespace psadumpagent
 
         public void ExcludeResellers(string[] logins)
         {
-            m_selected["reseller"].RemoveAll(logins.Contains);
+            selected("reseller").RemoveAll(logins.Contains);
         }
 
         public void ExcludeClients(string[] logins)
         {
-            m_selected["client"].RemoveAll(logins.Contains);
+            selected("client").RemoveAll(logins.Contains);
         }
 
         public void ExcludeDomains(string[] names)
         {
-            m_selected["domain"].RemoveAll(names.Contains);
+            selected("domain").RemoveAll(names.Contains);
         }
 
         public string getPsaDumpLogPath()
@@ -122,13 +142,14 @@ namespace psadumpagent
             {
                 foreach (string kind in s_kinds)
                 {
-                    foreach (string name in m_selected[kind])
+                    string[] objects = inPanel(kind);
+                    foreach (string name in selected(kind))
                     {
-                        bool inPanel = Array.IndexOf(m_inPanel[kind], name) >= 0;
-                        string message = inPanel ? "Dumping the " + kind + " " + name : "The " + kind + " " + name + " is not in the panel";
-                        Logger.Log(inPanel ? Loglevel.Info : Loglevel.Error, message);
+                        bool found = Array.IndexOf(objects, name) >= 0;
+                        string message = found ? "Dumping the " + kind + " " + name : "The " + kind + " " + name + " is not in the panel";
+                        Logger.Log(found ? Loglevel.Info : Loglevel.Error, message);
                         log.WriteLine(message);
-                        if (!inPanel)
+                        if (!found)
                         {
                             throw new InvalidOperationException(message);
                         }
