@@ -1094,12 +1094,11 @@ namespace CyteVo
         }
 
         /// <summary>
-        /// The four LEFT JOINs multiply rows, so each count is the product of matching rows and not
-        /// a plain count. For example, 2 mailboxes and 3 aliases give 6 for each of those counts.
+        /// The four LEFT JOINs multiply rows, so each count takes the distinct ids of its table.
         /// </summary>
         protected virtual string getUsedDomainChildrenCountSqlQuery()
         {
-            return "SELECT domains.name, COUNT(mail.dom_id), COUNT(domain_aliases.dom_id), COUNT(web_users.dom_id), COUNT(maillists.dom_id) " +
+            return "SELECT domains.name, COUNT(DISTINCT mail.id), COUNT(DISTINCT domain_aliases.id), COUNT(DISTINCT web_users.id), COUNT(DISTINCT maillists.id) " +
                    "FROM ((((domains LEFT JOIN mail ON domains.id = mail.dom_id) LEFT JOIN domain_aliases ON domains.id = domain_aliases.dom_id) LEFT JOIN web_users ON domains.id = web_users.dom_id) LEFT JOIN maillists ON domains.id = maillists.dom_id) " +
                    "GROUP BY domains.name";
         }
@@ -1437,11 +1436,10 @@ namespace CyteVo
 
         protected virtual void addUsedPhpScriptingOnDomain(ForeignMigratorCore.CapabilityInfo resourceUsage, PsaFactory.IPSARecordset rs)
         {
-            // PHP settings are always passed with the addon flag set to true, whatever the row's
-            // is_addon value.
-            resourceUsage.AddComponent("php", rs.getItemByName("php"), true);
-            resourceUsage.AddComponent("php_version", rs.getItemByName("php_version"), true);
-            resourceUsage.AddComponent("php_handler_type", rs.getItemByName("php_handler_type"), true);
+            bool isAddon = (rs.getItemByName("is_addon") == "1");
+            resourceUsage.AddComponent("php", rs.getItemByName("php"), isAddon);
+            resourceUsage.AddComponent("php_version", rs.getItemByName("php_version"), isAddon);
+            resourceUsage.AddComponent("php_handler_type", rs.getItemByName("php_handler_type"), isAddon);
         }
 
         /// <summary>

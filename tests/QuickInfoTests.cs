@@ -62,14 +62,25 @@ namespace CyteVo.Tests
         }
 
         [Fact]
-        public void ScriptingTakesTrueFlagsPhpAsAddonAndTheWebstatTool()
+        public void ChildrenAreCountedOncePerKind()
+        {
+            List<string> resources = new UsageInfo().Domains["res1.test"].Resources;
+            Assert.Contains("resource.mailaccounts=2", resources);
+            Assert.Contains("resource.aliases=3", resources);
+            Assert.Contains("resource.webusers=1", resources);
+            Assert.Contains("resource.maillists=1", resources);
+        }
+
+        [Fact]
+        public void ScriptingTakesTrueFlagsPhpAndTheWebstatTool()
         {
             UsageInfo info = new UsageInfo();
             CapabilityInfo res1 = info.Domains["res1.test"];
             Assert.Contains("perl=true", res1.Components);
             Assert.Contains("awstats=true", res1.Components);
             Assert.DoesNotContain("asp=false", res1.Components);
-            Assert.Equal(new[] { "php=true", "php_version=8.2", "php_handler_type=fastcgi" }, res1.AddonComponents);
+            Assert.Contains("php_handler_type=fastcgi", res1.Components);
+            Assert.Empty(res1.AddonComponents);
             Assert.Equal(new[] { "mysql=10.11", "hard_quota=true" }, info.Domains["rclient.test"].Components);
         }
 

@@ -29,8 +29,8 @@ INSERT INTO ftp_users (id, dom_id, sys_user_id) VALUES (1, 1, 4);
 INSERT INTO Components (name, version) VALUES ('sitebuilder', '5.0'), ('horde', 'not_installed');
 INSERT INTO disk_usage (dom_id, httpdocs, httpsdocs, anonftp, mailboxes, maillists, mysql_dbases, mssql_dbases) VALUES
     (1, 10, 20, 5, 7, 3, 100, 50);
-INSERT INTO mail (id, dom_id, mail_name) VALUES (1, 1, 'info');
-INSERT INTO domain_aliases (id, dom_id) VALUES (1, 1);
+INSERT INTO mail (id, dom_id, mail_name) VALUES (1, 1, 'info'), (2, 1, 'sales');
+INSERT INTO domain_aliases (id, dom_id) VALUES (1, 1), (2, 1), (3, 1);
 INSERT INTO maillists (id, dom_id) VALUES (1, 1);
 INSERT INTO DomainServices (id, dom_id, type, parameters_id) VALUES (1, 1, 'tomcat', 0), (2, 1, 'mail', 1);
 INSERT INTO webapps (id, domain_service_id) VALUES (1, 1);
