@@ -79,7 +79,7 @@ namespace CyteVo.Tests
             Assert.Contains("perl=true", res1.Components);
             Assert.Contains("awstats=true", res1.Components);
             Assert.DoesNotContain("asp=false", res1.Components);
-            Assert.Contains("php_handler_type=fastcgi", res1.Components);
+            Assert.Equal(new[] { "php=true", "php_version=8.2", "php_handler_type=fastcgi" }, res1.Components.FindAll(c => c.StartsWith("php")));
             Assert.Empty(res1.AddonComponents);
             Assert.Equal(new[] { "mysql=10.11", "hard_quota=true" }, info.Domains["rclient.test"].Components);
         }
