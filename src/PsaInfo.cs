@@ -682,26 +682,26 @@ namespace CyteVo
                 dumpParams.m_mysqlDumpBinaryPath = dumpDesc.m_mysqlDumpBinaryPath;
             }
 
-            Dictionary<string, object> ignoreParams;
+            Dictionary<string, object> backupParams;
             List<string> selectedResellers;
             List<string> selectedClients;
             List<string> selectedDomains;
 
-            parseSelectedAccounts(selectedAccounts, out ignoreParams, out selectedResellers, out selectedClients, out selectedDomains);
+            parseSelectedAccounts(selectedAccounts, out backupParams, out selectedResellers, out selectedClients, out selectedDomains);
 
             // The option keys only need to be present; their values are not read, apart from
             // "filter". A selection string with no options leaves the DumpParams defaults in
             // place.
-            if (ignoreParams != null && ignoreParams.Count > 0)
+            if (backupParams != null && backupParams.Count > 0)
             {
-                dumpParams.m_dumpAdminInfo = ignoreParams.ContainsKey("admin-info");
-                dumpParams.m_dumpServerInfo = ignoreParams.ContainsKey("server");
-                dumpParams.DumpLicense = ignoreParams.ContainsKey("license");
-                if (ignoreParams.ContainsKey("filter"))
+                dumpParams.m_dumpAdminInfo = backupParams.ContainsKey("admin-info");
+                dumpParams.m_dumpServerInfo = backupParams.ContainsKey("server");
+                dumpParams.DumpLicense = backupParams.ContainsKey("license");
+                if (backupParams.ContainsKey("filter"))
                 {
                     // Only the plans and templates filters change the configuration mode; any
                     // other filter value keeps the default.
-                    switch ((QuickInfoBackupFilter)ignoreParams["filter"])
+                    switch ((QuickInfoBackupFilter)backupParams["filter"])
                     {
                         case ForeignMigratorCore.QuickInfoBackupFilter.plans:
                             dumpParams.m_dumpConfigurationMode = DumpConfigurationMode.plansOnly;
@@ -1345,9 +1345,9 @@ namespace CyteVo
                         {
                             int port = Convert.ToInt32(rs.getItemByName("port"));
                             string password = PsaFactory.Psafactory.psa.DecryptPassword(rs.getItemByName("admin_password"));
-                            using (IPSADatabase m_tmpMySqlDb = PsaFactory.Psafactory.psa.newMySqlDatabase(rs.getItemByName("host"), rs.getItemByName("admin_login"), password, port))
+                            using (IPSADatabase mySqlDb = PsaFactory.Psafactory.psa.newMySqlDatabase(rs.getItemByName("host"), rs.getItemByName("admin_login"), password, port))
                             {
-                                using (IPSARecordset dbRs = m_tmpMySqlDb.query("SHOW VARIABLES LIKE 'max_allowed_packet'"))
+                                using (IPSARecordset dbRs = mySqlDb.query("SHOW VARIABLES LIKE 'max_allowed_packet'"))
                                 {
                                     if (dbRs.next())
                                     {
