@@ -786,7 +786,7 @@ namespace CyteVo
                 // Disposes the environment whether the dump succeeded or failed.
                 if (null != dumpEnv)
                 {
-                    ((IDisposable)dumpEnv).Dispose();
+                    dumpEnv.Dispose();
                 }
             }
 
@@ -1464,8 +1464,7 @@ namespace CyteVo
 
         private void getUsedTomcatScripting(Dictionary<string, ForeignMigratorCore.CapabilityInfo> domainsResourceUsage)
         {
-            string query = getUsedTomcatScriptingQuery();
-            using (IPSARecordset rs = Psafactory.psa.db.query(query))
+            using (IPSARecordset rs = Psafactory.psa.db.query(getUsedTomcatScriptingQuery()))
             {
                 while (rs.next())
                 {
