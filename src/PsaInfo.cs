@@ -1121,32 +1121,32 @@ namespace CyteVo
                     ForeignMigratorCore.CapabilityInfo resourceUsage = getDomainResourceUsage(domainsResourceUsage, rs[0]);
 
                     string[] items;
-                    UInt64 temp = 0;
+                    UInt64 sum;
 
                     // The database total adds the MySQL and MSSQL figures, e.g. 100 + 50 = 150.
                     items = new string[] { "mysql_dbases", "mssql_dbases" };
-                    temp = 0;
+                    sum = 0;
                     foreach (string item in items)
                     {
-                        temp += Convert.ToUInt64(rs.getItemByName(item));
+                        sum += Convert.ToUInt64(rs.getItemByName(item));
                     }
-                    resourceUsage.AddResource("diskusage.db", temp.ToString());
+                    resourceUsage.AddResource("diskusage.db", sum.ToString());
 
                     items = new string[] { "httpdocs", "httpsdocs", "subdomains", "web_users", "anonftp", "webapps" };
-                    temp = 0;
+                    sum = 0;
                     foreach (string item in items)
                     {
-                        temp += Convert.ToUInt64(rs.getItemByName(item));
+                        sum += Convert.ToUInt64(rs.getItemByName(item));
                     }
-                    resourceUsage.AddResource("diskusage.vhost", temp.ToString());
+                    resourceUsage.AddResource("diskusage.vhost", sum.ToString());
 
                     items = new string[] { "mailboxes", "maillists" };
-                    temp = 0;
+                    sum = 0;
                     foreach (string item in items)
                     {
-                        temp += Convert.ToUInt64(rs.getItemByName(item));
+                        sum += Convert.ToUInt64(rs.getItemByName(item));
                     }
-                    resourceUsage.AddResource("diskusage.mail", temp.ToString());
+                    resourceUsage.AddResource("diskusage.mail", sum.ToString());
                 }
             }
         }
