@@ -1104,7 +1104,7 @@ namespace CyteVo
         }
 
         /// <summary>
-        /// Gets used disk accross domain
+        /// Gets used disk across domain
         /// </summary>
         /// <param name="domainsResourceUsage">
         /// This parameter is output. Dictionary stores resource usage for domains. 
@@ -1251,7 +1251,7 @@ namespace CyteVo
         }
 
         /// <summary>
-        /// Gets used database srver
+        /// Gets used database server
         /// </summary>
         /// <param name="domainsResourceUsage">
         /// This parameter is output. Dictionary stores resource usage for domains. 
@@ -1318,7 +1318,7 @@ namespace CyteVo
         }
 
         /// <summary>
-        /// Gets used database srver parameters
+        /// Gets used database server parameters
         /// </summary>
         /// <param name="domainsResourceUsage">
         /// This parameter is output. Dictionary stores resource usage for domains. 
