@@ -823,7 +823,7 @@ namespace CyteVo
             getUsedSpamFilterResource(m_domainsResourceUsage);
             getUsedAntivirusResource(m_domainsResourceUsage);
             getUsedWebmail(m_domainsResourceUsage);
-            getAxfrNetworksUsageInDnzZone(m_domainsResourceUsage);
+            getAxfrNetworksUsageInDnsZone(m_domainsResourceUsage);
             getUsedMail(m_domainsResourceUsage);
             getUsedDns(m_domainsResourceUsage);
             getUsedStatistic(m_domainsResourceUsage);
@@ -1518,7 +1518,7 @@ namespace CyteVo
         /// Gets domain-related AXFR Networks
         /// </summary>
         /// <param name="domainsResourceUsage"></param>
-        private void getAxfrNetworksUsageInDnzZone(Dictionary<string, ForeignMigratorCore.CapabilityInfo> domainsResourceUsage)
+        private void getAxfrNetworksUsageInDnsZone(Dictionary<string, ForeignMigratorCore.CapabilityInfo> domainsResourceUsage)
         {
             // A domain with several such records is marked more than once, which only sets the
             // same flag again.
